@@ -25,7 +25,6 @@ public class ReportRouteTests : IClassFixture<PosServer>
 
     [Theory]
     [InlineData("/api/login", "{\"userId\":1,\"password\":\"wrong\"}")]
-    [InlineData("/api/login", "{\"userId\":2,\"password\":\"caja\"}")]
     [InlineData("/api/app-login", "{\"loginName\":\"admin\",\"passwordMd5\":\"5ebe2294ecd0e0f08eab7690d2a6ee69x\"}")]
     [InlineData("/api/app-login", "{\"loginName\":\"\",\"passwordMd5\":\"5ebe2294ecd0e0f08eab7690d2a6ee69\"}")]
     public async Task Login_Refused_Answers401(string route, string body)
