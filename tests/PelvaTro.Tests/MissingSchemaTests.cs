@@ -26,7 +26,7 @@ public class MissingSchemaTests
         var tax = await pos.GetAsync("/api/tax-req?" + Range);
         Assert.Equal(14.46m, tax.GetProperty("summary").Dec("subtotal"));
         Assert.Equal(0, tax.GetProperty("summary").Dec("reqTotal"));
-        Assert.Equal(["10|0|2|4.5", "21|0|3|12.5"], tax.GetProperty("byRate").EnumerateArray().Select(r => $"{r.Dec("taxRate")}|{r.Dec("reqRate")}|{r.Dec("ticketCount")}|{r.Dec("totalAmount")}"));
+        Assert.Equal(["10|0|2|4.5", "21|0|3|12.5"], tax.GetProperty("byRate").Strs("taxRate", "reqRate", "ticketCount", "totalAmount"));
     }
 
     [Fact]
@@ -35,7 +35,7 @@ public class MissingSchemaTests
         await using var pos = await PosServer.StartAsync();
         await pos.ExecuteAsync("ALTER TABLE dbo.SalesHeader DROP COLUMN POSName");
         var devices = await pos.GetAsync("/api/devices?" + Range);
-        Assert.Equal(["Sin equipo|3|17"], devices.EnumerateArray().Select(d => $"{d.Str("deviceName")}|{d.Dec("tickets")}|{d.Dec("total")}"));
+        Assert.Equal(["Sin equipo|3|17"], devices.Strs("deviceName", "tickets", "total"));
         Assert.Equal(["Sin equipo", "Sin equipo", "Sin equipo"], (await pos.GetAsync("/api/devices/report?" + Range)).GetProperty("details").Strs("deviceName"));
     }
 }

@@ -66,5 +66,5 @@ public static class Json
 {
     public static decimal Dec(this JsonElement e, string name) => e.GetProperty(name).GetDecimal();
     public static string Str(this JsonElement e, string name) => e.GetProperty(name).GetString()!;
-    public static string[] Strs(this JsonElement list, string name) => list.EnumerateArray().Select(x => x.GetProperty(name).ToString()).ToArray();
+    public static string[] Strs(this JsonElement list, params string[] names) => list.EnumerateArray().Select(x => string.Join("|", names.Select(n => x.GetProperty(n).ToString()))).ToArray();
 }

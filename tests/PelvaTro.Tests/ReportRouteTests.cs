@@ -56,7 +56,7 @@ public class ReportRouteTests : IClassFixture<PosServer>
         Assert.Equal(["12", "3", "2"], payments.Strs("amount"));
         Assert.Equal(["2", "1", "1"], payments.Strs("ticketCount"));
         var users = (await _pos.GetAsync("/api/payments/detail?" + Range)).GetProperty("users");
-        Assert.Equal(["Ana Admin|Efectivo|12", "Berta|BIZUM|2", "Berta|Visa|3"], users.EnumerateArray().Select(u => u.Str("userName") + "|" + u.Str("methodName") + "|" + u.Dec("amount")));
+        Assert.Equal(["Ana Admin|Efectivo|12", "Berta|BIZUM|2", "Berta|Visa|3"], users.Strs("userName", "methodName", "amount"));
     }
 
     [Fact]
@@ -65,7 +65,7 @@ public class ReportRouteTests : IClassFixture<PosServer>
         var tax = await _pos.GetAsync("/api/tax-req?" + Range);
         Assert.Equal(14.25m, tax.GetProperty("summary").Dec("subtotal"));
         Assert.Equal(0.21m, tax.GetProperty("summary").Dec("reqTotal"));
-        Assert.Equal(["10|0|4.09|4.5", "21|0|6.2|7.5", "21|5.2|3.96|5"], tax.GetProperty("byRate").EnumerateArray().Select(r => $"{r.Dec("taxRate")}|{r.Dec("reqRate")}|{r.Dec("baseAmount")}|{r.Dec("totalAmount")}"));
+        Assert.Equal(["10|0|4.09|4.5", "21|0|6.2|7.5", "21|5.2|3.96|5"], tax.GetProperty("byRate").Strs("taxRate", "reqRate", "baseAmount", "totalAmount"));
     }
 
     [Fact]
@@ -90,14 +90,14 @@ public class ReportRouteTests : IClassFixture<PosServer>
         Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, await _pos.Http.GetByteArrayAsync("/api/products/10/image"));
         Assert.Equal(HttpStatusCode.NotFound, (await _pos.Http.GetAsync("/api/products/11/image")).StatusCode);
         var categories = await _pos.GetAsync("/api/categories?" + Range);
-        Assert.Equal(["Bebidas|5|9.5", "Comida|2|7.5"], categories.EnumerateArray().Select(c => $"{c.Str("categoryName")}|{c.Dec("qty")}|{c.Dec("amount")}"));
+        Assert.Equal(["Bebidas|5|9.5", "Comida|2|7.5"], categories.Strs("categoryName", "qty", "amount"));
     }
 
     [Fact]
     public async Task Sensitive_CountsTypesAndFiltersByType()
     {
         var types = await _pos.GetAsync("/api/sensitive/types?" + Range);
-        Assert.Equal(["DELETE_LINE|Borrar línea|2", "OPEN_DRAWER|Abrir cajón|1"], types.EnumerateArray().Select(t => $"{t.Str("operationType")}|{t.Str("operationTitle")}|{t.Dec("countValue")}"));
+        Assert.Equal(["DELETE_LINE|Borrar línea|2", "OPEN_DRAWER|Abrir cajón|1"], types.Strs("operationType", "operationTitle", "countValue"));
         Assert.Equal(["2", "1"], (await _pos.GetAsync("/api/sensitive?type=DELETE_LINE&" + Range)).Strs("logId"));
         Assert.Equal(["3"], (await _pos.GetAsync("/api/sensitive?take=1&" + Range)).Strs("logId"));
     }
@@ -148,18 +148,18 @@ public class ReportRouteTests : IClassFixture<PosServer>
     public async Task Devices_TotalsByPosAndByUserAndMethod()
     {
         var devices = await _pos.GetAsync("/api/devices?" + Range);
-        Assert.Equal(["CAJA1|2|12", "CAJA2|1|5"], devices.EnumerateArray().Select(d => $"{d.Str("deviceName")}|{d.Dec("tickets")}|{d.Dec("total")}"));
+        Assert.Equal(["CAJA1|2|12", "CAJA2|1|5"], devices.Strs("deviceName", "tickets", "total"));
         var details = (await _pos.GetAsync("/api/devices/report?" + Range)).GetProperty("details");
-        Assert.Equal(["CAJA1|Ana Admin|Efectivo|12", "CAJA2|Berta|BIZUM|2", "CAJA2|Berta|Visa|3"], details.EnumerateArray().Select(d => $"{d.Str("deviceName")}|{d.Str("userName")}|{d.Str("methodName")}|{d.Dec("amount")}"));
+        Assert.Equal(["CAJA1|Ana Admin|Efectivo|12", "CAJA2|Berta|BIZUM|2", "CAJA2|Berta|Visa|3"], details.Strs("deviceName", "userName", "methodName", "amount"));
     }
 
     [Fact]
     public async Task Suppliers_ListsStockAndProductSales()
     {
         var suppliers = await _pos.GetAsync("/api/suppliers");
-        Assert.Equal(["Aguas SA|2|17", "Cerrado|0|0", "Panes SL|1|0"], suppliers.EnumerateArray().Select(s => $"{s.Str("supplierName")}|{s.Dec("productCount")}|{s.Dec("unitsInStock")}"));
+        Assert.Equal(["Aguas SA|2|17", "Cerrado|0|0", "Panes SL|1|0"], suppliers.Strs("supplierName", "productCount", "unitsInStock"));
         var sales = await _pos.GetAsync("/api/suppliers/1/sales?" + Range);
-        Assert.Equal(["Agua|3|2|4.5", "Cerveza|2|1|5"], sales.EnumerateArray().Select(s => $"{s.Str("productName")}|{s.Dec("qty")}|{s.Dec("tickets")}|{s.Dec("amount")}"));
+        Assert.Equal(["Agua|3|2|4.5", "Cerveza|2|1|5"], sales.Strs("productName", "qty", "tickets", "amount"));
     }
 
     [Fact]
@@ -167,11 +167,11 @@ public class ReportRouteTests : IClassFixture<PosServer>
     {
         var purchases = await _pos.GetAsync("/api/purchases?" + Range);
         Assert.Equal(["E-2", "E-1"], purchases.GetProperty("headers").Strs("docNo"));
-        Assert.Equal(["Aguas SA|10", "Panes SL|8"], purchases.GetProperty("suppliers").EnumerateArray().Select(s => $"{s.Str("supplierName")}|{s.Dec("totalAmount")}"));
-        Assert.Equal(["Bocadillo|4|8", "Agua|10|5", "Cerveza|4|5"], purchases.GetProperty("products").EnumerateArray().Select(p => $"{p.Str("productName")}|{p.Dec("qty")}|{p.Dec("amount")}"));
+        Assert.Equal(["Aguas SA|10", "Panes SL|8"], purchases.GetProperty("suppliers").Strs("supplierName", "totalAmount"));
+        Assert.Equal(["Bocadillo|4|8", "Agua|10|5", "Cerveza|4|5"], purchases.GetProperty("products").Strs("productName", "qty", "amount"));
         var purchase = await _pos.GetAsync("/api/purchases/1");
         Assert.Equal("Aguas SA", purchase.GetProperty("header").Str("supplierName"));
-        Assert.Equal(["10|10|5", "5|4|5"], purchase.GetProperty("details").EnumerateArray().Select(d => $"{d.Dec("quantity")}|{d.Dec("realQuantity")}|{d.Dec("amount")}"));
+        Assert.Equal(["10|10|5", "5|4|5"], purchase.GetProperty("details").Strs("quantity", "realQuantity", "amount"));
         Assert.Equal("8", (await _pos.GetAsync("/api/purchases/2")).GetProperty("details")[0].GetProperty("amount").ToString());
         Assert.Equal(HttpStatusCode.NotFound, (await _pos.Http.GetAsync("/api/purchases/99")).StatusCode);
     }
