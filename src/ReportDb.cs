@@ -103,7 +103,7 @@ SET ShopUUID=@u, ReportPort=@p, ReportToken=@t, UpdateTime=GETDATE()
 WHERE ID=1", conn);
             s.Parameters.AddWithValue("@u", uuid);
             s.Parameters.AddWithValue("@p", port <= 0 ? 8899 : port);
-            s.Parameters.AddWithValue("@t", "REPORT_TOKEN_PLACEHOLDER");
+            s.Parameters.AddWithValue("@t", Guid.NewGuid().ToString());
             await s.ExecuteNonQueryAsync();
         }
         catch { }

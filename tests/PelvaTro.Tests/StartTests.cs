@@ -37,6 +37,11 @@ public class StartTests
         Assert.Equal(info.ShopUuid, await pos.ExecuteAsync("SELECT ShopUUID FROM dbo.ShopInfo WHERE ShopID=1"));
         Assert.Equal(1L, await pos.ExecuteAsync("SELECT COUNT(*) FROM dbo.ShopInfo"));
         Assert.Equal(info.ShopUuid, await pos.ExecuteAsync("SELECT ShopUUID FROM dbo.RemoteReportSetting WHERE ID=1"));
+        await using var other = new PosServer();
+        await other.Db.EnsureSettingTableAsync();
+        await other.Db.GetOrCreateRemoteReportInfoAsync(9100);
+        const string token = "SELECT ReportToken FROM dbo.RemoteReportSetting WHERE ID=1";
+        Assert.NotEqual(await pos.ExecuteAsync(token), await other.ExecuteAsync(token));
 
         var status = await pos.GetAsync("/api/status");
         Assert.Equal(info.ShopUuid, status.Str("shopUuid"));
