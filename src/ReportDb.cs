@@ -93,7 +93,8 @@ WHERE ID=1", conn);
         }
         catch
         {
-            uuid = BuildNewShopUuid();
+            using var saved = new SqlCommand("SELECT ShopUUID FROM dbo.RemoteReportSetting WHERE ID=1", conn);
+            uuid = await saved.ExecuteScalarAsync() as string ?? BuildNewShopUuid();
         }
 
         try
