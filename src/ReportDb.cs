@@ -1071,7 +1071,7 @@ SELECT TOP 100
        ISNULL(s.SupplierName,N'Sin proveedor') AS SupplierName,
        ISNULL(a.ProductName, ISNULL(a.UserCode,N'')) AS ProductName,
        ISNULL(SUM(CASE WHEN d.RealQuantity IS NULL THEN d.Quantity ELSE d.RealQuantity END),0) AS Qty,
-       ISNULL(SUM(ISNULL(d.Quantity,0) * ISNULL(d.PricePurchase,0)),0) AS Amount
+       ISNULL(SUM(ISNULL(d.Amount, ISNULL(d.Quantity,0) * ISNULL(d.PricePurchase,0))),0) AS Amount
 FROM dbo.StockInDetail d
 INNER JOIN dbo.StockInHeader h ON h.StockInID = d.StockInID
 LEFT JOIN dbo.Suppliers s ON s.SupplierID = h.SupplierID
