@@ -1,8 +1,6 @@
 using System.Data;
-using System.Data.Common;
 using System.Data.SqlClient;
 using System.Text;
-using System.Reflection;
 
 public sealed class ReportDb
 {
