@@ -1,6 +1,4 @@
-using System;
-
-using SysSql = System.Data.SqlClient; // ← 必要なときだけ
+using System.Data.SqlClient;
 
 /// <summary>
 /// Fluent helpers that add parameters to a command and return the same command, so report queries
@@ -8,12 +6,12 @@ using SysSql = System.Data.SqlClient; // ← 必要なときだけ
 /// </summary>
 public static class SqlCommandExt
 {
-    public static SysSql.SqlCommand WithParam(this SysSql.SqlCommand cmd, string name, object value)
+    public static SqlCommand WithParam(this SqlCommand cmd, string name, object value)
     { cmd.Parameters.AddWithValue(name, value); return cmd; }
 
-    public static SysSql.SqlCommand WithRange(this SysSql.SqlCommand cmd, DateTime from, DateTime to)
+    public static SqlCommand WithRange(this SqlCommand cmd, DateTime from, DateTime to)
     { cmd.Parameters.AddWithValue("@from", from); cmd.Parameters.AddWithValue("@to", to); return cmd; }
 
-    public static SysSql.SqlCommand WithTake(this SysSql.SqlCommand cmd, int take)
+    public static SqlCommand WithTake(this SqlCommand cmd, int take)
     { cmd.Parameters.AddWithValue("@take", take); return cmd; }
 }
