@@ -508,8 +508,7 @@ GROUP BY sd.ProductID ORDER BY Amount DESC", conn);
             using var cmd = new SqlCommand(sql, conn);
             cmd.Parameters.AddWithValue("@id", productId);
 
-            var obj = await cmd.ExecuteScalarAsync();
-            var bytes = CoerceImageBytes(obj);
+            var bytes = CoerceImageBytes(await cmd.ExecuteScalarAsync());
             if (bytes is not null && bytes.Length > 0) return bytes;
         }
 
@@ -1093,7 +1092,7 @@ ORDER BY Amount DESC", conn);
     {
         type = (type ?? "sales").ToLowerInvariant();
         string title = "PelvaTro " + type;
-        object rows = type switch
+        var rows = type switch
         {
             "payments" => await GetPaymentsAsync(from, to),
             "products" => await GetTopProductsAsync(from, to, 500),
@@ -1105,7 +1104,7 @@ ORDER BY Amount DESC", conn);
             "devices" => await GetDevicesAsync(from, to),
             _ => await GetOrdersAsync(from, to, 2000)
         };
-        return ToExcelHtml(title, (List<object>)rows);
+        return ToExcelHtml(title, rows);
     }
 
     private static string ToExcelHtml(string title, List<object> rows)
